@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -42,10 +44,19 @@ namespace Reporting.Tests
             ReportHost.Program.Run(new[] { "Sample.xml" }.Concat(args).ToArray());
         }
 
-        /// <summary>The code of the CMPException that the run ends in.</summary>
-        protected static int Code(params string[] args)
+        /// <summary>The CMPException that the run ends in.</summary>
+        protected static CMPException Fails(params string[] args)
         {
-            return Assert.Throws<CMPException>(() => Run(args)).Code;
+            return Assert.Throws<CMPException>(() => Run(args));
+        }
+
+        /// <summary>Adds a row to a table of the data file.</summary>
+        protected static void AddRow(string table, params object[] values)
+        {
+            DataSet data = new DataSet();
+            data.ReadXml("Sample.xml", XmlReadMode.ReadSchema);
+            data.Tables[table].Rows.Add(values);
+            data.WriteXml("Sample.xml", XmlWriteMode.WriteSchema);
         }
 
         /// <summary>The text lines of the PDF that the run writes to out.pdf, or null without one.</summary>
@@ -63,11 +74,11 @@ namespace Reporting.Tests
 
         /// <summary>
         /// Runs while a timer reads and closes each window that the run opens, topmost first; gives
-        /// the texts of their controls, a window a line.
+        /// the texts of each window's controls.
         /// </summary>
-        protected static string Shown(params string[] args)
+        protected static List<string> Shown(params string[] args)
         {
-            StringBuilder seen = new StringBuilder();
+            List<string> seen = new List<string>();
             using (Timer timer = new Timer())
             {
                 timer.Interval = 1500;
@@ -76,14 +87,14 @@ namespace Reporting.Tests
                     Form form = Application.OpenForms.Cast<Form>().LastOrDefault();
                     if (form != null)
                     {
-                        seen.Append(Texts(form)).Append('\n');
+                        seen.Add(Texts(form));
                         form.Close();
                     }
                 };
                 timer.Start();
                 Run(args);
             }
-            return seen.ToString();
+            return seen;
         }
 
         private static string Texts(Control control)
