@@ -24,7 +24,7 @@ namespace Reporting.Tests
         [Fact]
         public void SumBomSumsQuantitiesOfLeaves()
         {
-            Assert.Equal(new[] { "Summary bill of material Gearbox", "1004  Bearing  10", "1002  Housing  1", "1005  Screw  12" },
+            Assert.Equal(new[] { "Summary bill of material Gearbox", "1005  Screw  12", "1004  Bearing  10", "1002  Housing  1" },
                 Export("AIM.PART", "1001", "PrintReport", "__SUMBOM__ export templates/SUMBOM.rdlc silent keep=out.pdf"));
         }
 
