@@ -43,17 +43,17 @@ namespace Reporting.Tests
             Assert.Equal(2, windows.Count);
             Assert.Contains("1001  Gearbox", windows[1]);
 
-            DirectoryInfo printed = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF"));
-            int before = printed.Exists ? printed.GetFiles().Length : 0;
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            DateTime start = DateTime.Now.AddSeconds(-1);
             Run("AIM.PART", "1001", "PrintReport", "report templates/List.rdlc silent");
-            for (int i = 0; i < 60 && (!printed.Exists || printed.GetFiles().Length == before); i++)
+            bool printed = false;
+            for (int i = 0; i < 60 && !printed; i++)
             {
                 Thread.Sleep(500);
-                printed.Refresh();
+                printed = Directory.Exists(folder) && new DirectoryInfo(folder).GetFiles().Any(file =>
+                    file.LastWriteTime >= start && File.ReadAllText(file.FullName).Contains("/Image"));
             }
-            FileInfo pdf = printed.GetFiles().OrderBy(file => file.LastWriteTime).Last();
-            Thread.Sleep(1000);
-            Assert.Contains("/Image", File.ReadAllText(pdf.FullName));
+            Assert.True(printed);
         }
 
         [Fact]
