@@ -57,6 +57,7 @@ namespace Microsoft.Reporting.WinForms
         public void RefreshReport()
         {
             m_view.Lines = m_localReport.Lines().ToArray();
+            m_view.Select(0, 0);
         }
 
         /// <summary>Shows the print dialog and prints the report's pages.</summary>
