@@ -240,6 +240,11 @@ namespace Reporting
                     reportForm.Init();
                     // Trusted assemblies are set after the form or engine has loaded the report.
                     SetTrustedAssemblies(engine);
+                    // save
+                    if (saveFile != null)
+                    {
+                        engine.Export(saveFile);
+                    }
                     // The working directory is saved before the modal dialog and restored after
                     // it, so that the process's later relative paths are not affected by changes
                     // made while the dialog was open.

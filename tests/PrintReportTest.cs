@@ -14,6 +14,8 @@ namespace Reporting.Tests
         {
             Assert.Equal(new[] { "Part list", "1001  Gearbox", "1002  Housing" },
                 Export("AIM.PART", "1001", "--mark=1001,1002", "PrintReport", "export templates/List.rdlc silent mark keep=out.pdf"));
+            Assert.Single(Shown("AIM.PART", "1001", "PrintReport", "export templates/List.rdlc keep=out.pdf"));
+            Assert.True(File.Exists("out.pdf"));
         }
 
         [Fact]
