@@ -577,6 +577,10 @@ namespace Reporting
                 // parse with invariant culture.
                 row[field.Name] = Int16.Parse(value);
             }
+            else if (column.DataType == typeof(Int32) || column.DataType == typeof(Int64) || column.DataType == typeof(Boolean))
+            {
+                row[field.Name] = Convert.ChangeType(value, column.DataType);
+            }
             else if (column.DataType == typeof(float))
             {
                 row[field.Name] = float.Parse(value, NumberFormatInfo.InvariantInfo);
