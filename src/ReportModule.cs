@@ -250,6 +250,7 @@ namespace Reporting
                     // made while the dialog was open.
                     string dir = Environment.CurrentDirectory;
                     reportForm.ShowDialog();
+                    reportForm.Dispose();
                     Environment.CurrentDirectory = dir;
                 }
                 // no ui, run synchronously
