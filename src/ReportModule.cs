@@ -128,7 +128,7 @@ namespace Reporting
                 }
                 catch (Exception)
                 {
-                    return;
+                    throw;
                 }
             }
             else
@@ -205,7 +205,7 @@ namespace Reporting
                     }
                     catch (Exception)
                     {
-                        return;
+                        throw;
                     }
                 }
             }
