@@ -221,7 +221,6 @@ namespace Reporting
                     SubstRDLC(path, false),   // report layout
                     path        // orignal path
                     );
-                String name = m_table.TableName;
 
                 // report preview
                 if (!silent)
@@ -602,8 +601,7 @@ namespace Reporting
                 int y = int.Parse(value.Substring(0, 4));
                 int m = int.Parse(value.Substring(4, 2));
                 int d = int.Parse(value.Substring(6, 2));
-                DateTime dt = new DateTime(y, m, d);
-                row[field.Name] = dt;
+                row[field.Name] = new DateTime(y, m, d);
             }
         }
 
@@ -654,8 +652,7 @@ namespace Reporting
                 {
                     try
                     {
-                        String s = var.Value;
-                        int i = Int32.Parse(s);
+                        int i = Int32.Parse(var.Value);
                         report = m_reports[i - 1];
                     }
                     catch { }
