@@ -122,14 +122,7 @@ namespace Reporting
                 }
 
                 // enumerate
-                try
-                {
-                    Functions.ForAllRela(m_entityType, m_whereCondition, "ReportEnumerate");
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                Functions.ForAllRela(m_entityType, m_whereCondition, "ReportEnumerate");
             }
             else
             {
@@ -156,56 +149,49 @@ namespace Reporting
                     catch (Exception) { }
 
                     // enumerate
-                    try
+                    if (selection.Count > 0)
                     {
-                        if (selection.Count > 0)
+                        selection.Enumerate("ReportEnumerate");
+                        // If enumeration produced no rows, the single row is filled from the
+                        // current record buffer. ReportFieldEnumerate3 writes only while the
+                        // table holds exactly one row.
+                        if (m_table.Rows.Count == 0)
                         {
-                            selection.Enumerate("ReportEnumerate");
-                            // If enumeration produced no rows, the single row is filled from the
-                            // current record buffer. ReportFieldEnumerate3 writes only while the
-                            // table holds exactly one row.
-                            if (m_table.Rows.Count == 0)
+                            CMPRecordBuffer recordBuffer = GetRecordBuffer("__CURRENT__");
+                            m_table.Rows.Add(m_table.NewRow());
+                            recordBuffer.Call("ReportFieldEnumerate1", "ReportFieldEnumerate3");
+                        }
+                        else if (m_table.Rows.Count == 1)
+                        {
+                            // with a 1-item mark selection, make sure 
+                            // that we are rendering the item marked
+                            if (mark && selection.Count == 1)
                             {
                                 CMPRecordBuffer recordBuffer = GetRecordBuffer("__CURRENT__");
-                                m_table.Rows.Add(m_table.NewRow());
-                                recordBuffer.Call("ReportFieldEnumerate1", "ReportFieldEnumerate3");
-                            }
-                            else if (m_table.Rows.Count == 1)
-                            {
-                                // with a 1-item mark selection, make sure 
-                                // that we are rendering the item marked
-                                if (mark && selection.Count == 1)
+                                CMPField fieldAIMKEY = GetField("AIMKEY");
+                                // get aimkey of current item
+                                decimal current = 0;
+                                decimal.TryParse(recordBuffer.GetFieldValue(fieldAIMKEY), out current);
+                                // get aimkey in table
+                                try
                                 {
-                                    CMPRecordBuffer recordBuffer = GetRecordBuffer("__CURRENT__");
-                                    CMPField fieldAIMKEY = GetField("AIMKEY");
-                                    // get aimkey of current item
-                                    decimal current = 0;
-                                    decimal.TryParse(recordBuffer.GetFieldValue(fieldAIMKEY), out current);
-                                    // get aimkey in table
-                                    try
+                                    // This cast throws if the template has no AIMKEY column or
+                                    // the value is null. The catch then keeps the enumerated
+                                    // row as it is.
+                                    decimal marked = (decimal)m_table.Rows[0][fieldAIMKEY.Name];
+                                    if (current != marked)
                                     {
-                                        // This cast throws if the template has no AIMKEY column or
-                                        // the value is null. The catch then keeps the enumerated
-                                        // row as it is.
-                                        decimal marked = (decimal)m_table.Rows[0][fieldAIMKEY.Name];
-                                        if (current != marked)
-                                        {
-                                            // The enumerated row belongs to a different object
-                                            // than the current one, so it is replaced by a row
-                                            // built from the current record.
-                                            m_table.Rows.Clear();
-                                            m_table.Rows.Add(m_table.NewRow());
-                                            recordBuffer.Call("ReportFieldEnumerate1", "ReportFieldEnumerate3");
-                                        }
+                                        // The enumerated row belongs to a different object
+                                        // than the current one, so it is replaced by a row
+                                        // built from the current record.
+                                        m_table.Rows.Clear();
+                                        m_table.Rows.Add(m_table.NewRow());
+                                        recordBuffer.Call("ReportFieldEnumerate1", "ReportFieldEnumerate3");
                                     }
-                                    catch { }
                                 }
+                                catch { }
                             }
                         }
-                    }
-                    catch (Exception)
-                    {
-                        throw;
                     }
                 }
             }
