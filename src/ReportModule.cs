@@ -360,7 +360,7 @@ namespace Reporting
                 // find textbox and update value for localization
                 if (node.Name == "Textbox")
                 {
-                    string lang = node["Value"].InnerText;
+                    string value = node["Value"].InnerText;
                     if (localizeOnly)
                     {
                         // do localization only
@@ -370,23 +370,23 @@ namespace Reporting
                             // Matches text identifiers: "#Tx", word characters, and at least three
                             // digits. Each pass searches from the start of the text and replaces
                             // the first match.
-                            match = Regex.Match(lang, @"#Tx\w+\d{3,}");
+                            match = Regex.Match(value, @"#Tx\w+\d{3,}");
                             if (!match.Success)
                             {
                                 break;
                             }
-                            lang =
-                                lang.Substring(0, match.Index) +
+                            value =
+                                value.Substring(0, match.Index) +
                                 Substitute(match.Value) +
-                                lang.Substring(match.Index + match.Length);
+                                value.Substring(match.Index + match.Length);
                         }
                     }
                     else
                     {
                         // substitute anything
-                        lang = Substitute(lang);
+                        value = Substitute(value);
                     }
-                    node["Value"].InnerText = lang;
+                    node["Value"].InnerText = value;
                 }
             }
 
