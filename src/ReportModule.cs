@@ -205,7 +205,7 @@ namespace Reporting
                     m_table,    // data set
                     orderBy,    // bom orderby
                     SubstRDLC(path, false),   // report layout
-                    path        // orignal path
+                    path        // original path
                     );
 
                 // report preview
@@ -508,7 +508,7 @@ namespace Reporting
                             }
                             else if (node.Attributes["Name"].Value.StartsWith("enviornment", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                // add enviornment variable
+                                // add environment variable
                                 CMPVariable variable = GetVariable(name);
                                 variable.Value = val;
                             }
