@@ -559,8 +559,8 @@ namespace Reporting
             }
             else if (column.DataType == typeof(Int16))
             {
-                // Int16 and Char parse with the current culture, while decimal, float and double
-                // parse with invariant culture.
+                // Int16, Int32, Int64 and Char parse with the current culture, while decimal, float
+                // and double parse with invariant culture.
                 row[field.Name] = Int16.Parse(value);
             }
             else if (column.DataType == typeof(Int32) || column.DataType == typeof(Int64) || column.DataType == typeof(Boolean))
